@@ -386,15 +386,12 @@ namespace LogicBreakRecorder
                 // Example: "at Foo.Bar.Baz (System.String)" loses "at " and everything from the
                 // first parenthesis, giving Foo.Bar.Baz, so the type is Foo.Bar and the method is
                 // Baz.
+                // A patched method prints as "at (wrapper dynamic-method)
+                // MonoMod.Utils.DynamicMethodDefinition.Foo.Bar.Baz_Patch1(string)" in an exception
+                // trace and as "at MonoMod.Utils.DynamicMethodDefinition.Foo.Bar.Baz_Patch1
+                // (System.String )" in Environment.StackTrace; both also give Foo.Bar.Baz.
                 string s = line.Trim();
                 if (s.StartsWith("at ")) s = s.Substring(3);
-
-                int parenIdx = s.IndexOf('(');
-                if (parenIdx >= 0) s = s.Substring(0, parenIdx);
-                s = s.Trim();
-
-                // Replace colons with dots to normalize nested classes and methods
-                s = s.Replace(':', '.');
 
                 // Handle Harmony dynamic wrappers
                 if (s.Contains("(wrapper dynamic-method)"))
@@ -402,6 +399,14 @@ namespace LogicBreakRecorder
                     int idx = s.IndexOf("(wrapper dynamic-method)");
                     s = s.Substring(idx + "(wrapper dynamic-method)".Length).Trim();
                 }
+
+                int parenIdx = s.IndexOf('(');
+                if (parenIdx >= 0) s = s.Substring(0, parenIdx);
+                s = s.Trim();
+                s = s.Replace("MonoMod.Utils.DynamicMethodDefinition.", "");
+
+                // Replace colons with dots to normalize nested classes and methods
+                s = s.Replace(':', '.');
 
                 // If the method name contains _Patch (Harmony prefix/transpiler/postfix wrapper),
                 // strip it out to resolve the original method or record the original host
