@@ -61,13 +61,13 @@ namespace RecorderTests
         }
 
         /// <summary>Waits for the writer thread to append the records with this message.</summary>
-        private static List<JObject> RecordsOf(string message, int count = 1)
+        private static List<JObject> RecordsOf(string message)
         {
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (true)
             {
                 var found = File.Exists(_logPath) ? Records().Where(r => (string)r["m"] == message).ToList() : new List<JObject>();
-                if (found.Count >= count || DateTime.UtcNow > deadline) return found;
+                if (found.Count > 0 || DateTime.UtcNow > deadline) return found;
                 Thread.Sleep(50);
             }
         }
