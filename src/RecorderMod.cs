@@ -358,15 +358,21 @@ namespace LogicBreakRecorder
         private static bool IsVanillaOrSystemFrame(string line)
         {
             if (string.IsNullOrEmpty(line)) return true;
-            // These are plain substring checks over the whole line, so a line containing any of
-            // these strings anywhere, including inside a parameter list, counts as vanilla and is
-            // skipped.
+            // Only the method part counts: the line is cut at the first parenthesis after any
+            // leading "(wrapper ...)" tag, so a game or system type in a parameter list does not
+            // make a mod frame vanilla. The checks below are plain substring checks on that part;
+            // the recorder's own frames, such as Prefix_LogAudit atop every captured Log.Error
+            // stack, are skipped as well.
+            int start = line.Contains("(wrapper ") ? line.IndexOf(')') + 1 : 0;
+            int paren = line.IndexOf('(', start);
+            if (paren >= 0) line = line.Substring(0, paren);
             if (line.Contains("System.") || line.Contains("mscorlib") || line.Contains("UnityEngine.") ||
                 line.Contains("Unity.") || line.Contains("Mono.") || line.Contains("Microsoft.CSharp"))
             {
                 return true;
             }
-            if (line.Contains("Verse.") || line.Contains("RimWorld.") || line.Contains("Assembly-CSharp"))
+            if (line.Contains("Verse.") || line.Contains("RimWorld.") || line.Contains("Assembly-CSharp") ||
+                line.Contains("LogicBreakRecorder."))
             {
                 return true;
             }

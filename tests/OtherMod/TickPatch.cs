@@ -13,6 +13,6 @@ namespace OtherMod
     {
         static TickPatch() => new Harmony("test.othermod").PatchAll();
 
-        public static void Prefix() => throw new InvalidOperationException("Other mod broke the tick");
+        public static void Prefix(TickManager __instance) => throw new InvalidOperationException("Other mod broke the tick");
     }
 }
